@@ -338,7 +338,7 @@ namespace DalraZo
 		/// </summary>
 		/// <param name="filePath">the absolute path to the file containing the properties needed.</param>
 		/// <returns>The file properties in a NameValueCollection.</returns>
-		private static NameValueCollection loadProperties( String filePath, NameValueCollection defaults)
+		internal static NameValueCollection loadProperties( String filePath, NameValueCollection defaults)
 		{
 			NameValueCollection properties = null;
 
