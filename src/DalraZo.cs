@@ -197,12 +197,15 @@ namespace DalraZo
 						try
 						{
 							// If the engine has already exited, Kill throws
-							// InvalidOperationException. That exception is not caught here and
-							// ends this handler.
+							// InvalidOperationException, which is logged, and the restart goes on.
 							process.Kill();
 						}
 						catch (Win32Exception exception)
 						{							
+                     debugLog("DalraZo Monitor: " + exception.Message);
+						}
+						catch (InvalidOperationException exception)
+						{
                      debugLog("DalraZo Monitor: " + exception.Message);
 						}
                   // The timer is stopped before the restart, because OnStart creates a new timer.
@@ -308,10 +311,9 @@ namespace DalraZo
                   activityLog("Service Modulule Error: Cannot read service settings file");
                   return false;
                }
-               // A missing key falls back to a default. Note that the fallback for the monitor
-               // time is "1", not the field's initial "24".
+               // A missing key falls back to a default.
                serviceName     = (properties[serviceNameKey] == null)     ? "" : properties[serviceNameKey];
-					monitorTime						= (properties[monitorTimeKey] == null)					 ? "1" : properties[monitorTimeKey];
+					monitorTime						= (properties[monitorTimeKey] == null)					 ? "24" : properties[monitorTimeKey];
 					monitorRestartCycles       = (properties[monitorRestartCyclesKey] == null)       ? "1" : properties[monitorRestartCyclesKey];
 					monitorEmailNotification   = (properties[monitorEmailNotificationKey] == null)	 ? "" : properties[monitorEmailNotificationKey];
 					

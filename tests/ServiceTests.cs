@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -91,7 +92,7 @@ namespace DalraZo.Tests
          using(ServiceFolder service = new ServiceFolder("serviceName=DalraZo Test\n", null, null))
          {
             String log = service.waitFor("activityLog.jsd", engineStart);
-            Assert.Contains("Service name = DalraZo Test, monitor time = ", log);
+            Assert.Contains("Service name = DalraZo Test, monitor time = 24, monitor restart cycles = 1", log);
             Assert.Matches(engineStart + @"-cp \.;help;(first\.jar;second\.jar|second\.jar;first\.jar) com\.fennovan\.engine\.Engine\n", log);
 
             service.stop();
@@ -119,6 +120,23 @@ namespace DalraZo.Tests
             String log = service.waitFor("debugLog.jsd", "DalraZo Monitor: Restarting service.");
             Assert.Contains("DalraZo Monitor: Activity Log was not updated.  Restarting Engine.", log);
             Assert.Contains("DalraZo Monitor: Stopping engine.", log);
+         }
+      }
+
+      [Fact]
+      public void monitorRestartsAnEngineThatHasExited()
+      {
+         using(ServiceFolder service = new ServiceFolder("serviceName=DalraZo\nmonitorTime=0.001\nmonitorRestartCycles=1\n", null, "1"))
+         {
+            service.waitFor("activityLog.jsd", engineStart);
+            using(TcpClient client = new TcpClient("localhost", service.port))
+            {
+               byte[] message = Encoding.UTF8.GetBytes("NTSERVICE^SHUTDOWN_ENGINE");
+               client.GetStream().Write(message, 0, message.Length);
+            }
+            service.waitFor("activityLog.jsd", engineStart, 2, 40);
+            String log = service.waitFor("debugLog.jsd", "DalraZo Monitor: Restarting service.");
+            Assert.Contains("has exited", log);
          }
       }
 
