@@ -103,15 +103,6 @@ namespace DalraZo.Tests
       }
 
       [Fact]
-      public void monitorLogsAFreshActivityLog()
-      {
-         using(ServiceFolder service = new ServiceFolder("serviceName=DalraZo\nmonitorTime=0.001\n", null, "1"))
-         {
-            service.waitFor("debugLog.jsd", "DalraZo Monitor: Activity Log was last updated at ");
-         }
-      }
-
-      [Fact]
       public void monitorRestartsAHungEngine()
       {
          using(ServiceFolder service = new ServiceFolder("serviceName=DalraZo\nmonitorTime=0.001\nmonitorRestartCycles=1\n", null, null))
@@ -124,11 +115,11 @@ namespace DalraZo.Tests
       }
 
       [Fact]
-      public void monitorRestartsAnEngineThatHasExited()
+      public void monitorLogsAFreshActivityLogThenRestartsAnEngineThatHasExited()
       {
          using(ServiceFolder service = new ServiceFolder("serviceName=DalraZo\nmonitorTime=0.001\nmonitorRestartCycles=1\n", null, "1"))
          {
-            service.waitFor("activityLog.jsd", engineStart);
+            service.waitFor("debugLog.jsd", "DalraZo Monitor: Activity Log was last updated at ");
             using(TcpClient client = new TcpClient("localhost", service.port))
             {
                byte[] message = Encoding.UTF8.GetBytes("NTSERVICE^SHUTDOWN_ENGINE");
