@@ -109,6 +109,11 @@ namespace DalraZo
             String directory = Directory.GetParent(Assembly.GetEntryAssembly().Location).FullName;
             Directory.SetCurrentDirectory(directory);
 			   
+			   // The engine's earlier Process object, from before a monitor restart, is released.
+			   if(process != null)
+			   {
+			      process.Dispose();
+			   }
 			   process= new Process();
 			   process.StartInfo.WorkingDirectory = directory;
 			   // The engine runs on the Java runtime bundled under the service's own folder, not
@@ -429,6 +434,7 @@ namespace DalraZo
  */
 		public static bool sendEngineServerMsg(String msg )
 		{
+			TcpClient tcpClient= null;
 			try
 			{
 				int engineServerPortNo = getEnginePort();
@@ -443,7 +449,7 @@ namespace DalraZo
 				//--------------------
 				// create connection
 				//--------------------
-				TcpClient tcpClient= new TcpClient("localhost", engineServerPortNo);
+				tcpClient= new TcpClient("localhost", engineServerPortNo);
 				NetworkStream networkStream = tcpClient.GetStream();
 				if (networkStream.CanWrite)
 				{
@@ -467,6 +473,10 @@ namespace DalraZo
 			}
 			catch (Exception)
 			{
+				if(tcpClient != null)
+				{
+					tcpClient.Close();
+				}
 				activityLog("Service Modulule: Checking Engine for response....   No response obtained, indicating that Engine is not running.");
 				return false;
 			}

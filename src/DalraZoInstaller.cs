@@ -18,7 +18,7 @@ namespace DalraZo
          try
          {            
             // Settings errors are only logged inside readSettings. The fields can then stay null,
-            // and the ToLower call below throws, which is logged and leaves no installers added.
+            // and the ToLower call below throws, which is logged and fails the install.
             readSettings();
             Log.activity("DalraZo Installer : " + serviceName + " , account: " + serviceAccount);
             ServiceProcessInstaller serviceProcessInstaller = new ServiceProcessInstaller();
@@ -58,6 +58,7 @@ namespace DalraZo
          catch(Exception e)
          {
             Log.activity(e.Message);
+            throw;
          }
       }
       private void readSettings()

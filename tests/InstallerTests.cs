@@ -58,11 +58,10 @@ namespace DalraZo.Tests
       }
 
       [Fact]
-      public void settingsWithoutAccountLeaveNoInstallersAndLogTheError()
+      public void settingsWithoutAccountFailTheInstallAndLogTheError()
       {
-         DalraZoInstaller installer = install("serviceName=DalraZo\n");
+         Assert.Throws<NullReferenceException>(() => install("serviceName=DalraZo\n"));
 
-         Assert.Empty(installer.Installers);
          String log = File.ReadAllText(activityLog);
          Assert.Contains("DalraZo Installer : DalraZo , account: \n", log);
          Assert.Contains("Object reference not set to an instance of an object", log);
