@@ -133,10 +133,10 @@ namespace DalraZo
 				// The setting is taken as hours. The default "24" gives 24*60*60*1000 = 86,400,000
 				// ms between checks. A non-numeric value throws here, and the timer is then never
 				// created.
-				double minutes = Convert.ToDouble(monitorTime);
+				double hours = Convert.ToDouble(monitorTime);
 				// A value of zero or below makes the Timer constructor throw, which the general
 				// catch below logs.
-				timer = new System.Timers.Timer((minutes*60*60*1000));
+				timer = new System.Timers.Timer(hours*60*60*1000);
 				timer.AutoReset = true;
             timer.Elapsed += new System.Timers.ElapsedEventHandler(timer_Elapsed);
             timer.Start();
