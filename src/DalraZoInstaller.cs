@@ -65,14 +65,13 @@ namespace DalraZo
       {
          try
          {
-            DalraZoManager.ServiceSettings serviceSettings = new DalraZoManager.ServiceSettings();
+            ServiceSettings serviceSettings = new ServiceSettings();
             serviceSettings.readSettings();
             serviceName = serviceSettings.getServiceName();
             serviceAccount = serviceSettings.getAccount();
-            String passEncrypted = serviceSettings.getEncryptedPassword();
             // The password is stored encrypted in the settings and decrypted only here for the
             // install.
-            servicePassword = Encryption.Decrypt(passEncrypted);
+            servicePassword = Encryption.Decrypt(serviceSettings.getEncryptedPassword());
          }
          catch(Exception e)
          {
